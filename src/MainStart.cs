@@ -125,10 +125,10 @@ public class MainStart : MonoBehaviour
         {
             Debug.LogError(string.Format("Load assembly failed; error: {0}", exc));
 
-            var baseBytes = loadOriginBuffer("x3dLogic_base.bytes");
+            var baseBytes = loadBuffer("x3dLogic_base.bytes", true);
             Assembly.Load(baseBytes);
 
-            var exeBytes = loadOriginBuffer("x3dLogic_exe.bytes");
+            var exeBytes = loadBuffer("x3dLogic_exe.bytes", true);
             DataProxyAssembly = Assembly.Load(exeBytes);
             DataProxyType = DataProxyAssembly.GetType("xClientProxy");
 
@@ -140,14 +140,14 @@ public class MainStart : MonoBehaviour
         }
     }
 
-    byte[] loadBuffer(string dll_name = "")
+    byte[] loadBuffer(string dll_name = "", bool origin = false)
     {
         var path = GetWritablePath(string.Format("misc/android/{0}", dll_name));
         var new_path = GetWritablePath(string.Format("misc/android/{0}.new", dll_name));
         byte[] bytes;
 
-        if ((dllStatus.Replace == true && dllStatus.Update == false)
-            || (dllStatus.Replace == false && dllStatus.Update == true))
+        if (!origin && ((dllStatus.Replace == true && dllStatus.Update == false)
+            || (dllStatus.Replace == false && dllStatus.Update == true)))
         {
             if (File.Exists(new_path))
             {

@@ -1,3 +1,4 @@
+using System;
 using System.CodeDom.Compiler;
 using System.IO;
 using System.IO.Compression;
@@ -37,10 +38,9 @@ public class MainStartTests
     // Packs a logic pair named after name into dir; its xClientProxy.Start writes name + suffix, read from the base, to <data>/mark.
     private static void Pack(string dir, string suffix, string name)
     {
-        string bin = Directory.CreateDirectory(dir + "/bin" + suffix).FullName + "/", android = dir + "/misc/android/";
-        Directory.CreateDirectory(android);
-        string base_dll = Compile(bin + name + "Base.dll", "public class Base { public static string Mark() { return \"" + name + suffix + "\"; } }");
-        string exe_dll = Compile(bin + name + "Exe.dll", "public class xClientProxy : UnityEngine.MonoBehaviour { void Start() { "
+        string android = Directory.CreateDirectory(dir + "/misc/android").FullName + "/";
+        string base_dll = Compile(android + name + suffix + "Base.dll", "public class Base { public static string Mark() { return \"" + name + suffix + "\"; } }");
+        string exe_dll = Compile(android + name + suffix + "Exe.dll", "public class xClientProxy : UnityEngine.MonoBehaviour { void Start() { "
             + "System.IO.File.WriteAllText(UnityEngine.Application.persistentDataPath + \"/mark\", Base.Mark()); } }",
             base_dll, typeof(MonoBehaviour).Assembly.Location);
         File.WriteAllBytes(android + "x3dLogic_base.bytes" + suffix, Zlib(File.ReadAllBytes(base_dll)));
@@ -94,6 +94,17 @@ public class MainStartTests
         Pack(assets, "", "Both");
         Pack(data, ".new", "Both");
         Assert.Equal("Both", Run("{\"Replace\":true,\"Update\":true}"));
+    }
+
+    [Fact]
+    public void BrokenUpdateFallsBackToThePackagedPair()
+    {
+        Pack(assets, "", "Broken");
+        File.WriteAllBytes(data + "/misc/android/x3dLogic_base.bytes.new", new byte[] { 1, 2, 3 });
+        var log = new StringWriter();
+        Console.SetError(log);
+        Assert.Equal("Broken", Run("{\"Replace\":false,\"Update\":true}"));
+        Assert.Contains("Load assembly failed", log.ToString());
     }
 
     [Fact]
