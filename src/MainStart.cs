@@ -175,6 +175,10 @@ public class MainStart : MonoBehaviour
         {
             Debug.LogError("Inflate dll error");
         }
+        else
+        {
+            Array.Resize(ref buffer, infLen);
+        }
 
         return buffer;
     }
