@@ -28,7 +28,7 @@ public class MainStart : MonoBehaviour
                 string path = GetWritablePath("dll_status.txt");
                 if(File.Exists(path))
                 {
-                    _dllStatus = JsonMapper.ToObject<DllStatus>(File.ReadAllText(GetWritablePath("dll_status.txt")));
+                    _dllStatus = JsonMapper.ToObject<DllStatus>(File.ReadAllText(path));
                 }
                 else
                 {
