@@ -142,7 +142,6 @@ public class MainStart : MonoBehaviour
 
     byte[] loadBuffer(string dll_name = "", bool origin = false)
     {
-        var path = GetWritablePath(string.Format("misc/android/{0}", dll_name));
         var new_path = GetWritablePath(string.Format("misc/android/{0}.new", dll_name));
         byte[] bytes;
 
