@@ -185,7 +185,6 @@ public class MainStart : MonoBehaviour
     byte[] loadOriginBuffer(string dll_name = "")
     {
         var path = string.Format("misc/android/{0}", dll_name);
-        byte[] bytes = readBytesFromAssets(path);
-        return bytes;
+        return readBytesFromAssets(path);
     }
 }
